@@ -43,17 +43,23 @@ namespace WelmeVia.Testes
             Directory.Delete(_pasta, true);
         }
 
-        private Process Inicia(string arquivo, params string[] args)
+        private static ProcessStartInfo Comando(string arquivo, string[] args)
         {
             ProcessStartInfo info = new ProcessStartInfo(arquivo);
             foreach (string a in args)
             {
                 info.ArgumentList.Add(a);
             }
+            info.UseShellExecute = false;
+            return info;
+        }
+
+        private Process Inicia(string arquivo, params string[] args)
+        {
+            ProcessStartInfo info = Comando(arquivo, args);
             // cat fica lendo a entrada enquanto o teste a segura aberta
             info.RedirectStandardInput = true;
             info.RedirectStandardOutput = true;
-            info.UseShellExecute = false;
             Process p = Process.Start(info);
             _iniciados.Add(p);
             return p;
@@ -61,13 +67,8 @@ namespace WelmeVia.Testes
 
         private int Roda(string servicos, params string[] args)
         {
-            ProcessStartInfo info = new ProcessStartInfo("dotnet");
-            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "vigia-nativo.dll"));
-            foreach (string a in args)
-            {
-                info.ArgumentList.Add(a);
-            }
-            info.UseShellExecute = false;
+            ProcessStartInfo info = Comando("dotnet", args);
+            info.ArgumentList.Insert(0, Path.Combine(AppContext.BaseDirectory, "vigia-nativo.dll"));
             info.Environment.Remove("VIGIA_SERVICOS");
             if (servicos != null)
             {
